@@ -1,6 +1,6 @@
 namespace InsurgenceInstaller.Archive;
 
-public sealed record ArchiveSummary(string StrippedRoot, long TotalBytes, int FileCount);
+public sealed record ArchiveSummary(string? StrippedRoot, long TotalBytes, int FileCount);
 
 public sealed record ExtractionProgress(long BytesWritten, long TotalBytes, string CurrentEntry)
 {

@@ -22,7 +22,7 @@ public interface IWindowsIntegration {
     /// <summary>
     /// Lets the flow find an earlier install before deciding what to write or remove.
     /// </summary>
-    ExistingInstall ReadExistingInstall();
+    ExistingInstall? ReadExistingInstall();
     void LaunchGameAsUser(string exePath, string workingDirectory);
     /// <summary>
     /// For files that cannot be deleted now, such as a running uninstaller.
