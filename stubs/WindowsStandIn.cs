@@ -40,7 +40,14 @@ public sealed class WindowsStandIn : IWindowsIntegration
         File.WriteAllText(shortcut.LinkPath, shortcut.TargetPath);
     }
 
-    public void DeleteShortcut(string linkPath) => File.Delete(linkPath);
+    public void DeleteShortcut(string linkPath)
+    {
+        // File.Delete throws when the folder itself is missing, as this stand-in's may be.
+        if (File.Exists(linkPath))
+        {
+            File.Delete(linkPath);
+        }
+    }
 
     public void RemoveLegacyDepExemption(string exePath) => Journal($"RemoveLegacyDepExemption {exePath}");
 

@@ -6,7 +6,7 @@ public partial class FinishedView : UserControl
 {
     public FinishedView()
     {
-        // Loads the XAML layout, whose compiled bindings expect a FinishedViewModel DataContext.
+        // Loads the XAML layout, whose compiled bindings expect a FinishedPage DataContext.
         InitializeComponent();
     }
 }

@@ -9,7 +9,7 @@ using InsurgenceInstaller.ViewModels;
 
 namespace InsurgenceInstaller.Views;
 
-public class OptionsView : UserControl
+public partial class OptionsView : UserControl
 {
     public OptionsView()
     {
@@ -39,16 +39,6 @@ public class OptionsView : UserControl
             picked.TryGetLocalPath() is { } path)
         {
             page.InstallDir = path;
-        }
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.4.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
         }
     }
 }

@@ -6,7 +6,7 @@ public partial class ProgressView : UserControl
 {
     public ProgressView()
     {
-        // Loads the markup, whose compiled bindings expect a MainWindowViewModel DataContext.
+        // Loads the markup, whose compiled bindings expect a ProgressPage DataContext.
         InitializeComponent();
     }
 }

@@ -1,0 +1,46 @@
+using Avalonia;
+using InsurgenceInstaller.Archive;
+using InsurgenceInstaller.Download;
+using InsurgenceInstaller.Logging;
+using InsurgenceInstaller.Platform;
+using InsurgenceInstaller.Releases;
+using InsurgenceInstaller.Startup;
+using InsurgenceInstaller.Stubs;
+
+namespace InsurgenceInstaller;
+
+public static class Program
+{
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        LaunchOptions options = LaunchOptions.Parse(args);
+        var log = new InstallLog(Path.Combine(Path.GetTempPath(), "PokemonInsurgenceSetup.log"));
+        log.Info($"Started with '{string.Join(' ', args)}'");
+
+        // Off Windows the flow talks to the stand-in, which keeps its state in a folder of its own.
+        var standIn = new WindowsStandIn(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "InsurgenceInstaller", "windows-stand-in"));
+        (IWindowsIntegration windows, InstallerPaths paths) = (standIn, standIn.Paths);
+
+        if (options.Mode == LaunchMode.Uninstall)
+        {
+            options = options with { TargetDir = windows.ReadExistingInstall()?.InstallLocation };
+        }
+
+        var http = new HttpClient();
+        var services = new AppServices(
+            options,
+            new ReleaseManifest(http, log),
+            windows,
+            paths,
+            log,
+            new ResumableDownloader(http, log),
+            new GameArchiveExtractor(log),
+            Environment.ProcessPath!);
+
+        // App has required members, so it is built by the factory rather than Configure<App>().
+        AppBuilder.Configure(() => new App { Services = services, Options = options })
+            .UsePlatformDetect()
+            .StartWithClassicDesktopLifetime(args);
+    }
+}

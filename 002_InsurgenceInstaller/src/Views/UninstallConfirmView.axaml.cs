@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace InsurgenceInstaller.Views;
+
+public partial class UninstallConfirmView : UserControl
+{
+    public UninstallConfirmView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace InsurgenceInstaller.Views;
+
+public partial class WelcomeView : UserControl
+{
+    public WelcomeView()
+    {
+        InitializeComponent();
+    }
+}
