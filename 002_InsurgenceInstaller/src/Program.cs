@@ -6,6 +6,7 @@ using InsurgenceInstaller.Platform;
 using InsurgenceInstaller.Releases;
 using InsurgenceInstaller.Startup;
 using InsurgenceInstaller.Stubs;
+using InsurgenceInstaller.Windows;
 
 namespace InsurgenceInstaller;
 
@@ -18,9 +19,20 @@ public static class Program
         var log = new InstallLog(Path.Combine(Path.GetTempPath(), "PokemonInsurgenceSetup.log"));
         log.Info($"Started with '{string.Join(' ', args)}'");
 
-        // Off Windows the flow talks to the stand-in, which keeps its state in a folder of its own.
-        var standIn = new WindowsStandIn(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "InsurgenceInstaller", "windows-stand-in"));
-        (IWindowsIntegration windows, InstallerPaths paths) = (standIn, standIn.Paths);
+        IWindowsIntegration windows;
+        InstallerPaths paths;
+        if (OperatingSystem.IsWindows())
+        {
+            windows = new WindowsIntegration();
+            paths = InstallerPaths.ForWindows();
+        }
+        else
+        {
+            // Elsewhere the flow talks to the stand-in, which keeps its state in a folder of its own.
+            var standIn = new WindowsStandIn(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "InsurgenceInstaller", "windows-stand-in"));
+            windows = standIn;
+            paths = standIn.Paths;
+        }
 
         if (options.Mode == LaunchMode.Uninstall)
         {
