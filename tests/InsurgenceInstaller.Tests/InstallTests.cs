@@ -63,6 +63,19 @@ public sealed class InstallTests : IDisposable
     }
 
     [Fact]
+    public async Task Shortcut_that_cannot_be_made_becomes_a_fix()
+    {
+        File.WriteAllText(_windows.Paths.StartMenuDir, "a file in the way");
+        InstallContext context = Context(desktop: false);
+        var runner = new InstallRunner(InstallRunner.DefaultSteps);
+
+        await runner.RunAsync(context, Quiet, CancellationToken.None);
+
+        Assert.True(runner.IsFinished);
+        Assert.Contains("Start Menu", Assert.Single(context.Fixes));
+    }
+
+    [Fact]
     public async Task Failed_run_is_retried_from_the_failed_step()
     {
         int calls = 0;

@@ -30,12 +30,20 @@ public sealed class UninstallRunner
         _windows.DeleteShortcut(_paths.StartMenuShortcut);
         _windows.DeleteShortcut(_paths.DesktopShortcut);
 
+        // What can't be deleted now is a leftover, and goes at the next restart.
         List<string> leftovers = [];
-        void Leave(string path, Exception ex)
+        void Delete(string path, Action<string> delete)
         {
-            _log.Warn($"Could not delete {path}: {ex.Message}");
-            leftovers.Add(path);
-            _windows.ScheduleDeleteOnReboot(path);
+            try
+            {
+                delete(path);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                _log.Warn($"Could not delete {path}: {ex.Message}");
+                leftovers.Add(path);
+                _windows.ScheduleDeleteOnReboot(path);
+            }
         }
 
         if (Directory.Exists(targetDir))
@@ -52,14 +60,7 @@ public sealed class UninstallRunner
                     continue;
                 }
 
-                try
-                {
-                    File.Delete(file);
-                }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                {
-                    Leave(file, ex);
-                }
+                Delete(file, File.Delete);
             }
 
             // Deepest first; a folder still holding what must wait goes at the next restart too.
@@ -69,16 +70,10 @@ public sealed class UninstallRunner
                 if (Directory.EnumerateFileSystemEntries(dir).Any())
                 {
                     _windows.ScheduleDeleteOnReboot(dir);
-                    continue;
                 }
-
-                try
+                else
                 {
-                    Directory.Delete(dir);
-                }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                {
-                    Leave(dir, ex);
+                    Delete(dir, Directory.Delete);
                 }
             }
         }
