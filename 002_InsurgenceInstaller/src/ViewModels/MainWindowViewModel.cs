@@ -11,7 +11,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IWizardHost
     {
         wizard.Host = this;
         CurrentStep = first;
-        Navigate(first);
+        first.OnShown();
     }
 
     [ObservableProperty]
@@ -23,8 +23,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IWizardHost
 
     public void Navigate(WizardPage page)
     {
-        CurrentStep.PropertyChanged -= OnPageChanged;
-        page.PropertyChanged += OnPageChanged;
         CurrentStep = page;
         page.OnShown();
     }
@@ -61,6 +59,18 @@ public sealed partial class MainWindowViewModel : ObservableObject, IWizardHost
         {
             Close();
         }
+    }
+
+    /// <summary>Next follows the showing page's CanGoNext, so only that page is listened to.</summary>
+    partial void OnCurrentStepChanged(WizardPage oldValue, WizardPage newValue)
+    {
+        // Null on the first page, whatever the generated signature says.
+        if (oldValue is not null)
+        {
+            oldValue.PropertyChanged -= OnPageChanged;
+        }
+
+        newValue.PropertyChanged += OnPageChanged;
     }
 
     private void OnPageChanged(object? sender, PropertyChangedEventArgs e)
