@@ -18,13 +18,14 @@ public static class InstallDirValidator
             return "Enter the full path of a folder, including its drive.";
         }
 
-        if (File.Exists(Normalize(dir)))
+        string normalized = Normalize(dir);
+        if (File.Exists(normalized))
         {
             return "There is a file with that name; choose a folder.";
         }
 
         string[] reserved = [paths.ProgramFilesDir, paths.StartMenuDir, paths.DesktopDir, paths.DownloadDir];
-        return reserved.Any(r => string.Equals(Normalize(r), Normalize(dir), StringComparison.OrdinalIgnoreCase))
+        return reserved.Any(r => string.Equals(Normalize(r), normalized, StringComparison.OrdinalIgnoreCase))
             ? "That folder belongs to Windows or to this installer; choose a folder of its own for the game."
             : null;
     }
