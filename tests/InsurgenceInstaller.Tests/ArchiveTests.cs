@@ -27,12 +27,12 @@ public sealed class ArchiveTests : IDisposable
         return stream.ToArray();
     }
 
-    private Task<ArchiveSummary> Extract(byte[] zip, List<ExtractionProgress>? reports = null)
+    private Task<ArchiveSummary> Extract(byte[] zip, List<ExtractionProgress>? reports = null, string outDir = "out")
     {
         string path = Path.Combine(_dir, "game.zip");
         File.WriteAllBytes(path, zip);
         IProgress<ExtractionProgress> progress = new SyncProgress<ExtractionProgress>(p => reports?.Add(p));
-        return new GameArchiveExtractor(new InstallLog(null)).ExtractAsync(path, Path.Combine(_dir, "out"), progress, CancellationToken.None);
+        return new GameArchiveExtractor(new InstallLog(null)).ExtractAsync(path, Path.Combine(_dir, outDir), progress, CancellationToken.None);
     }
 
     [Fact]
@@ -48,6 +48,14 @@ public sealed class ArchiveTests : IDisposable
         Assert.True(File.Exists(Path.Combine(_dir, "out", "Game.exe")));
         Assert.Equal(1d, reports[^1].Fraction);
         Assert.Equal(summary, GameArchiveExtractor.Inspect(Path.Combine(_dir, "game.zip")));
+    }
+
+    [Fact]
+    public async Task Unpacks_into_a_folder_given_with_a_trailing_separator()
+    {
+        await Extract(Zip(("Game/Game.exe", "exe")), outDir: "out" + Path.DirectorySeparatorChar);
+
+        Assert.True(File.Exists(Path.Combine(_dir, "out", "Game.exe")));
     }
 
     [Fact]

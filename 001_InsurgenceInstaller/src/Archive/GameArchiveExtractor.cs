@@ -200,8 +200,10 @@ public sealed partial class GameArchiveExtractor {
         string resolved = Path.GetFullPath(Path.Combine(destinationRoot, relativePath.TrimEnd('/')));
 
         // The separator is appended so a sibling such as "C:\GameX" does not pass as being inside
-        // "C:\Game"; the comparison ignores case as Windows paths do.
-        if (!resolved.StartsWith(destinationRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+        // "C:\Game", unless the root already ends in one, as "C:\" does; the comparison ignores
+        // case as Windows paths do.
+        string prefix = Path.EndsInDirectorySeparator(destinationRoot) ? destinationRoot : destinationRoot + Path.DirectorySeparatorChar;
+        if (!resolved.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
             && resolved != destinationRoot) {
             throw new InvalidDataException($"The archive tries to write outside the install folder: '{relativePath}'");
         }

@@ -305,8 +305,9 @@ public sealed class ResumableDownloader
                     break;
                 }
 
-                // The write uses only the caller's token, so a slow disk cannot trip the stall
-                // watchdog.
+                // The watchdog is stopped and the write uses only the caller's token, so a slow
+                // disk cannot trip it.
+                stall.CancelAfter(Timeout.InfiniteTimeSpan);
                 await file.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
                 received += read;
                 tracker.Report(received, total);

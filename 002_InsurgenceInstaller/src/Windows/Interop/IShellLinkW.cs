@@ -27,15 +27,15 @@ public partial interface IShellLinkW
     [PreserveSig]
     int GetArguments(nint pszArgs, int cch);
     void SetArguments([MarshalAs(UnmanagedType.LPWStr)] string pszArgs);
-    void SetHotkey(ushort wHotkey);
     void GetHotkey(out ushort pwHotkey);
-    void SetShowCmd(int iShowCmd);
+    void SetHotkey(ushort wHotkey);
     void GetShowCmd(out int piShowCmd);
-    void SetIconLocation([MarshalAs(UnmanagedType.LPWStr)] string pszIconPath, int iIcon);
+    void SetShowCmd(int iShowCmd);
     /// <summary>
     /// The caller owns the buffer, and cch counts UTF-16 characters, not bytes.
     /// </summary>
     void GetIconLocation(nint pszIconPath, int cch, out int piIcon);
+    void SetIconLocation([MarshalAs(UnmanagedType.LPWStr)] string pszIconPath, int iIcon);
     [PreserveSig]
     int SetRelativePath(nint pszPathRel, uint dwReserved);
     [PreserveSig]
