@@ -7,10 +7,10 @@ using InsurgenceInstaller.Logging;
 namespace InsurgenceInstaller.Archive;
 
 public sealed partial class GameArchiveExtractor {
-    private readonly InstallLog ln;
+    private readonly InstallLog _log;
 
     public GameArchiveExtractor(InstallLog log) {
-        ln = log;
+        _log = log;
         ProgressInterval = TimeSpan.FromMilliseconds(200);
     }
 
@@ -38,7 +38,7 @@ public sealed partial class GameArchiveExtractor {
         using ZipArchive archive = ZipFile.OpenRead(zipPath);
         (ArchiveSummary summary, List<(ZipArchiveEntry Entry, string Relative)> entries) = Plan(archive);
 
-        ln.Info($"Extracting {summary.FileCount} files ({summary.TotalBytes} bytes) to {root}{(summary.StrippedRoot is null ? "" : ", dropping the top-level folder '" + summary.StrippedRoot + "'")}");
+        _log.Info($"Extracting {summary.FileCount} files ({summary.TotalBytes} bytes) to {root}{(summary.StrippedRoot is null ? "" : ", dropping the top-level folder '" + summary.StrippedRoot + "'")}");
 
         Stopwatch stopwatch = Stopwatch.StartNew();
         TimeSpan? lastReport = null;
