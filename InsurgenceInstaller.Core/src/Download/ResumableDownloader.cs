@@ -87,7 +87,7 @@ public sealed class ResumableDownloader
 
         // A sidecar that does not fit the current part file or the current URL means the part
         // file cannot be trusted, so both are discarded and the download starts from scratch.
-        if (meta is null || meta.Url != url.AbsoluteUri || (meta.TotalLength is { } t1 && partLength > t1))
+        if (meta is null || meta.Url != url.AbsoluteUri || (meta.TotalLength is { } knownTotal && partLength > knownTotal))
         {
             DeletePartFiles();
             meta = null;
@@ -136,7 +136,7 @@ public sealed class ResumableDownloader
                     // missing.
                     meta = meta! with
                     {
-                        ETag = meta!.ETag ?? response.Headers.ETag?.ToString(),
+                        ETag = meta.ETag ?? response.Headers.ETag?.ToString(),
                         LastModified = meta.LastModified ?? response.Content.Headers.LastModified,
                         TotalLength = response.Content.Headers.ContentRange?.Length ?? meta.TotalLength,
                     };
@@ -176,13 +176,12 @@ public sealed class ResumableDownloader
                 case System.Net.HttpStatusCode.RequestedRangeNotSatisfiable:
                 {
                     // 416 with Content-Range "*/total" means our part is already the whole file.
-                    var totalFromServer = response.Content.Headers.ContentRange?.Length;
-                    if (totalFromServer is { } total2 && total2 == partLength)
+                    if (response.Content.Headers.ContentRange?.Length is { } serverTotal && serverTotal == partLength)
                     {
-                        meta = meta! with { TotalLength = total2 };
+                        meta = meta! with { TotalLength = serverTotal };
                         WriteSidecar(sidecarPath, meta);
                         _log.Info($"{Path.GetFileName(partPath)} was already complete");
-                        tracker.Report(partLength, total2, final: true);
+                        tracker.Report(partLength, serverTotal, final: true);
                         return;
                     }
 
