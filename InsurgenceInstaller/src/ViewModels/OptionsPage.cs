@@ -48,8 +48,7 @@ public sealed partial class OptionsPage : WizardPage
         string target = InstallDirValidator.Suggest(InstallDir!, _wizard.Existing);
         _wizard.Request = new InstallRequest(target, CreateDesktopShortcut, _wizard.Release);
 
-        WizardPage finish = new ProgressPage(_wizard);
-        return Task.FromResult<WizardPage?>(finish);
+        return Task.FromResult<WizardPage?>(new ProgressPage(_wizard));
     }
 
     partial void OnInstallDirChanged(string? value) => Validate();
@@ -149,7 +148,7 @@ public sealed partial class ProgressPage : WizardPage
         // second run over a running, failed or finished one.
         if (!IsRunning && Error is null && !_runner.IsFinished)
         {
-            RunAsync();
+            _ = RunAsync();
         }
     }
 

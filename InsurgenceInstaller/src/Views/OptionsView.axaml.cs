@@ -1,9 +1,5 @@
-using System;
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
 using InsurgenceInstaller.ViewModels;
 
@@ -35,7 +31,7 @@ public partial class OptionsView : UserControl
                 : await top.StorageProvider.TryGetFolderFromPathAsync(start),
         });
 
-        if (System.Linq.Enumerable.FirstOrDefault(folders) is { } picked &&
+        if (folders.FirstOrDefault() is { } picked &&
             picked.TryGetLocalPath() is { } path)
         {
             page.InstallDir = path;
