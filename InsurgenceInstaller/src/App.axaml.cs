@@ -20,10 +20,9 @@ public class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             var wizard = new Wizard(Services);
-            // Uninstall mode relies on TargetDir being set; the ! only suppresses the nullable
-            // warning, so a null would reach UninstallConfirmPage unchecked.
+            // TargetDir is null when no install was found; UninstallConfirmPage tells the player so.
             WizardPage firstPage = Options.Mode == LaunchMode.Uninstall
-                ? new UninstallConfirmPage(wizard, Options.TargetDir!)
+                ? new UninstallConfirmPage(wizard, Options.TargetDir)
                 : new WelcomePage(wizard);
 
             // Closing the main window ends the application, whichever wizard page is showing.
